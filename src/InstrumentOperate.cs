@@ -57,10 +57,11 @@ namespace Agilent.Instrument
         {
             if (directIO != null)
             {
-                // Clear is called only when the session is not connected, and mPXA must already be
-                // set by OpenInstrument.
-                if (!directIO.Connected)
+                if (directIO.Connected)
+                {
                     mPXA.DirectIOCommands.Clear();
+                    directIO.Disconnect();
+                }
             }
         }
 
@@ -249,12 +250,15 @@ namespace Agilent.Instrument
         //! measure one time
         public void MeasureOnce()
         {
+            Continue(false);
+            Single();
         }
         //! read marker 
-        public void ReadMarker()
+        public double ReadMarker()
         {
-            WriteLine(":CALC: SPEC:MARK1:Y?");
+            WriteLine(":CALC:SPEC:MARK1:Y?");
             string strTmp = Read();
+            return Convert.ToDouble(strTmp);
         }
 
         //! read trace
@@ -263,8 +267,7 @@ namespace Agilent.Instrument
             WriteLine(":READ:SPEC0?");
             int ReadLength = 0;
             int DValNum = 0;
-            // The buffer is handed on with the length reported by the overload, not with a length
-            // taken from the instrument reply.
+            // The buffer is handed on with the length of the instrument reply that the overload reports.
             ReadTraceData(ref ReadBuffer, MaxReadLength, out ReadLength);
             DValNum = ProcessTraceData(ReadBuffer, ReadLength, ref value);
             return DValNum;
@@ -273,8 +276,9 @@ namespace Agilent.Instrument
         //! read data from report buffer
         private int ReadTraceData(ref byte[] Buffer, int Length, out int OutLength)
         {
+            string strTmp = Read();
+            OutLength = Encoding.ASCII.GetBytes(strTmp, 0, Math.Min(strTmp.Length, Length), Buffer, 0);
             viError = 1;
-            OutLength = 100;
             return viError;
         }
         //! process data from read buffer

@@ -27,6 +27,14 @@ public class InstrumentOperateTests
     }
 
     [Fact]
+    public void CloseInstrumentClosesAConnectedSessionAndIgnoresNone()
+    {
+        instrument.CloseInstrument();
+        Assert.False(instrument.directIO.Connected);
+        new InstrumentOperate().CloseInstrument();
+    }
+
+    [Fact]
     public void SetupPresetsAndChoosesReferenceAndMode()
     {
         instrument.ModePreset();
@@ -70,7 +78,7 @@ public class InstrumentOperateTests
     }
 
     [Fact]
-    public void SingleTakesOneSweepAndAwaitsIt()
+    public void SingleAndMeasureOnceTakeOneSweepAndAwaitIt()
     {
         instrument.Continue(true);
         instrument.OPC();
@@ -78,6 +86,9 @@ public class InstrumentOperateTests
         instrument.Single();
         Assert.Equal(1, analyzer.Sweeps);
         Assert.Equal(0, instrument.RefLevel);
+        instrument.MeasureOnce();
+        Assert.Equal("OFF", analyzer.State["INIT:CONT"]);
+        Assert.Equal(2, analyzer.Sweeps);
     }
 
     [Fact]
@@ -104,11 +115,28 @@ public class InstrumentOperateTests
     }
 
     [Fact]
+    public void ReadMarkerReadsMarker1InTheIQAnalyzer()
+    {
+        instrument.IQAnalyzerModeSetUp();
+        instrument.MakerPeakSearch(1);
+        Assert.Equal(ToneDbm, instrument.ReadMarker());
+    }
+
+    [Fact]
     public void ADCOverloadFollowsBit4OfTheQuestionableIntegrityCondition()
     {
         Assert.False(instrument.ReadADCOverload());
         instrument.RefLevel = -30;
         Assert.True(instrument.ReadADCOverload());
+    }
+
+    [Fact]
+    public void ReadTraceDataReturnsTheWholeTrace()
+    {
+        double[] values = new double[AnalyzerStandIn.Points];
+        Assert.Equal(AnalyzerStandIn.Points, instrument.ReadTraceData(ref values));
+        Assert.Equal(ToneDbm, values[700]);
+        Assert.Equal(AnalyzerStandIn.NoiseFloor, values[0]);
     }
 
     [Fact]
