@@ -70,9 +70,10 @@ namespace Stubs
         private static string Short(string node)
         {
             string word = node.TrimEnd("0123456789".ToCharArray()).ToUpperInvariant();
+            string suffix = node.Substring(word.Length);
             if (word.Length > 4)
                 word = word.Substring(0, "AEIOU".Contains(word[3]) ? 3 : 4);
-            return word + node.Substring(node.TrimEnd("0123456789".ToCharArray()).Length);
+            return word + suffix;
         }
 
         // Answers one command line; null where no reply goes back, as for a query it does not know.
