@@ -39,7 +39,7 @@ public class InstrumentOperateTests
     {
         instrument.ModePreset();
         instrument.OPC();
-        Assert.Equal("1000000000", analyzer.State["SENS:FREQ:CENT"]);
+        Assert.Equal("2000000000", analyzer.State["SENS:FREQ:SPAN"]);
         instrument.SetExtRefON(true);
         instrument.IQAnalyzerModeSetUp();
         instrument.OPC();
