@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Agilent.Etms.Drivers.Interfaces;
 
@@ -33,6 +34,7 @@ namespace Agilent.Instrument
         public string OpenInstrument(string address, int timeout)
         {
             string strOut = null;
+            CloseInstrument();
             directIO = new IOSession(address);
             directIO.DeviceAddress = address;
             // Connect is skipped if the session reports it is already connected.
@@ -117,14 +119,12 @@ namespace Agilent.Instrument
         //! set center frequency of instrument
         public void CenterFrq(double freq)
         {
-            // double.ToString uses the current culture. Where the decimal separator is a comma,
-            // the command text will contain a comma.
-            WriteLine(":SENSe:FREQuency:CENTer " + freq.ToString() + " Hz");
+            WriteLine(":SENSe:FREQuency:CENTer " + freq.ToString(CultureInfo.InvariantCulture) + " Hz");
         }
         //! set span frequency of instrument
         public void Span(double freq)
         {
-            WriteLine(":SENSe:FREQuency:SPAN " + freq.ToString() + " Hz");
+            WriteLine(":SENSe:FREQuency:SPAN " + freq.ToString(CultureInfo.InvariantCulture) + " Hz");
         }
 
         //! set and read average number
@@ -150,11 +150,11 @@ namespace Agilent.Instrument
             get
             {
                 WriteLine("POW:ATT?");
-                return Convert.ToDouble(Read());
+                return Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
             }
             set
             {
-                WriteLine(string.Format("POW:ATT {0}", value));
+                WriteLine(string.Format(CultureInfo.InvariantCulture, "POW:ATT {0}", value));
             }
         }
 
@@ -164,12 +164,12 @@ namespace Agilent.Instrument
             get
             {
                 WriteLine(":DISPlay:WINDow:TRACe:Y:RLEVel? ");
-                double dRef = Convert.ToDouble(Read());
+                double dRef = Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
                 return dRef;
             }
             set
             {
-                WriteLine(":DISPlay:WINDow:TRACe:Y:RLEVel " + value.ToString() + " dBm");
+                WriteLine(":DISPlay:WINDow:TRACe:Y:RLEVel " + value.ToString(CultureInfo.InvariantCulture) + " dBm");
             }
         }
 
@@ -196,18 +196,18 @@ namespace Agilent.Instrument
             // The readout is set to frequency first, so the X query that follows returns a
             // frequency and not another unit.
             WriteLine(string.Format("CALC:MARK{0}:X?", marker));
-            return Convert.ToDouble(Read());
+            return Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
         }
         //! read amptitude
         public double ReadMakerAmplitude(int marker)
         {
             WriteLine(string.Format(":CALC:MARK{0}:Y?", marker));
-            return Convert.ToDouble(Read());
+            return Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
         }
         //! set marker x value
         public void SetMakerXValue(int marker, double frequency)
         {
-            WriteLine(string.Format(":CALCulate:MARKer{0}:X {1}", marker, frequency));
+            WriteLine(string.Format(CultureInfo.InvariantCulture, ":CALCulate:MARKer{0}:X {1}", marker, frequency));
         }
         // set marker x position
         public void SetMakerXPosition(int marker, int position)
@@ -258,7 +258,7 @@ namespace Agilent.Instrument
         {
             WriteLine(":CALC:SPEC:MARK1:Y?");
             string strTmp = Read();
-            return Convert.ToDouble(strTmp);
+            return Convert.ToDouble(strTmp, CultureInfo.InvariantCulture);
         }
 
         //! read trace
@@ -295,7 +295,7 @@ namespace Agilent.Instrument
                 if (Buffer[findIndex] == ',')
                 {
                     strTmp = System.Text.Encoding.Default.GetString(Buffer, startIndex, findIndex - startIndex);
-                    DVal[DValSeek] = Convert.ToDouble(strTmp);
+                    DVal[DValSeek] = Convert.ToDouble(strTmp, CultureInfo.InvariantCulture);
                     startIndex = findIndex + 1;
                     DValSeek++;
                 }
@@ -303,7 +303,7 @@ namespace Agilent.Instrument
             // The last field has no trailing comma, so it is parsed after the loop. An empty
             // buffer still reaches this line and parses an empty string.
             strTmp = System.Text.Encoding.Default.GetString(Buffer, startIndex, findIndex - startIndex);
-            DVal[DValSeek] = Convert.ToDouble(strTmp);
+            DVal[DValSeek] = Convert.ToDouble(strTmp, CultureInfo.InvariantCulture);
             DValSeek++;
             return DValSeek;
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading;
 using Agilent.Instrument;
 using Stubs;
@@ -5,15 +6,18 @@ using Xunit;
 
 public class InstrumentOperateTests
 {
-    // The stand-in's tone: -20 dBm at 1.0002 GHz, point 700 of a sweep of 1 GHz ± 500 kHz.
-    private const double ToneHz = 1.0002e9, ToneDbm = -20;
+    // The stand-in's tone: -20.5 dBm at 1.0002 GHz, point 700 of a sweep of 1 GHz ± 500 kHz.
+    private const double ToneHz = 1.0002e9, ToneDbm = -20.5;
     private readonly AnalyzerStandIn analyzer = new AnalyzerStandIn(ToneHz, ToneDbm);
     private readonly InstrumentOperate instrument = new InstrumentOperate();
-    private readonly string identity;
+    private readonly string address, identity;
 
     public InstrumentOperateTests()
     {
-        identity = instrument.OpenInstrument("TCPIP0::localhost::" + analyzer.Port + "::SOCKET", 2000);
+        // Numbers must go out and come back in the instrument's form on a comma-decimal system too.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        address = "TCPIP0::localhost::" + analyzer.Port + "::SOCKET";
+        identity = instrument.OpenInstrument(address, 2000);
         instrument.CenterFrq(1e9);
         instrument.Span(1e6);
     }
@@ -29,6 +33,9 @@ public class InstrumentOperateTests
     [Fact]
     public void CloseInstrumentClosesAConnectedSessionAndIgnoresNone()
     {
+        var first = instrument.directIO;
+        Assert.Equal(identity, instrument.OpenInstrument(address, 2000));
+        Assert.False(first.Connected);
         instrument.CloseInstrument();
         Assert.False(instrument.directIO.Connected);
         new InstrumentOperate().CloseInstrument();
@@ -60,19 +67,21 @@ public class InstrumentOperateTests
     [Fact]
     public void SweepCoversCenterPlusMinusHalfTheSpan()
     {
+        instrument.CenterFrq(1e9 + 0.5);
         instrument.SetMakerXPosition(1, 0);
-        Assert.Equal(1e9 - 5e5, instrument.ReadMakerFreq(1));
+        Assert.Equal(1e9 + 0.5 - 5e5, instrument.ReadMakerFreq(1));
         instrument.SetMakerXPosition(1, AnalyzerStandIn.Points - 1);
-        Assert.Equal(1e9 + 5e5, instrument.ReadMakerFreq(1));
+        Assert.Equal(1e9 + 0.5 + 5e5, instrument.ReadMakerFreq(1));
     }
 
     [Fact]
     public void LevelAndAveragingReadBackWhatIsSet()
     {
-        instrument.RefLevel = -10;
+        instrument.RefLevel = -10.5;
         instrument.Attenuation = 20;
         instrument.AvgNum = 50;
-        Assert.Equal(-10, instrument.RefLevel);
+        Assert.Equal(-10.5, instrument.RefLevel);
+        Assert.Equal("-10.5", analyzer.State["DISP:WIND:TRAC:Y:RLEV"]);
         Assert.Equal(20, instrument.Attenuation);
         Assert.Equal(50, instrument.AvgNum);
     }
@@ -107,7 +116,7 @@ public class InstrumentOperateTests
         Assert.Equal(ToneHz, instrument.ReadMakerFreq(1));
         Assert.Equal(ToneDbm, instrument.ReadMakerAmplitude(1));
         Assert.Equal("ON", analyzer.State["CALC:MARK1:STAT"]);
-        instrument.SetMakerXValue(2, 1.0001e9);
+        instrument.SetMakerXValue(2, 1.0001e9 + 0.5);
         Assert.Equal(1.0001e9, instrument.ReadMakerFreq(2));
         Assert.Equal(AnalyzerStandIn.NoiseFloor, instrument.ReadMakerAmplitude(2));
         instrument.SetMakerXPosition(2, 700);
