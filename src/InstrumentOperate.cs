@@ -164,8 +164,7 @@ namespace Agilent.Instrument
             get
             {
                 WriteLine(":DISPlay:WINDow:TRACe:Y:RLEVel? ");
-                double dRef = Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
-                return dRef;
+                return Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
             }
             set
             {
@@ -257,8 +256,7 @@ namespace Agilent.Instrument
         public double ReadMarker()
         {
             WriteLine(":CALC:SPEC:MARK1:Y?");
-            string strTmp = Read();
-            return Convert.ToDouble(strTmp, CultureInfo.InvariantCulture);
+            return Convert.ToDouble(Read(), CultureInfo.InvariantCulture);
         }
 
         //! read trace
@@ -266,11 +264,9 @@ namespace Agilent.Instrument
         {
             WriteLine(":READ:SPEC0?");
             int ReadLength = 0;
-            int DValNum = 0;
             // The buffer is handed on with the length of the instrument reply that the overload reports.
             ReadTraceData(ref ReadBuffer, MaxReadLength, out ReadLength);
-            DValNum = ProcessTraceData(ReadBuffer, ReadLength, ref value);
-            return DValNum;
+            return ProcessTraceData(ReadBuffer, ReadLength, ref value);
         }
 
         //! read data from report buffer
